@@ -1,0 +1,31 @@
+using HarmonyLib;
+using UnityEngine;
+
+/// <summary>
+/// Syncs GamePrefs.BiomeReputationProgression into the player's "_biomeprog" CVar
+/// on spawn and respawn, so XML buff tiers can reference it as a runtime gate.
+/// </summary>
+[HarmonyPatch]
+public static class SetBiomeProgCVar
+{
+    [HarmonyPatch(typeof(EntityPlayer), "Respawn")]
+    [HarmonyPatch(typeof(EntityPlayer), "onSpawnStateChanged")]
+    [HarmonyPostfix]
+    public static void EntityPlayer_SetBiomeProgCVar_Postfix(EntityPlayer __instance)
+    {
+        if (__instance == null) return;
+        if (!__instance.IsSpawned()) return;
+
+        // Both branches read the same game preference, so the host and remote clients see the same
+        // value.
+        bool progressionEnabled =
+            (__instance.world != null && !__instance.world.IsRemote())
+                ? GamePrefs.GetBool(EnumGamePrefs.BiomeReputationProgression)
+                : GamePrefs.GetBool(EnumGamePrefs.BiomeReputationProgression);
+
+        // Buff XML reads 1 for enabled and 0 for disabled.
+        __instance.SetCVar("_biomeprog", progressionEnabled ? 1f : 0f);
+
+        Debug.Log($"[BiomeProgCVar] Set _biomeprog = {(progressionEnabled ? 1 : 0)} for '{__instance.EntityName}'");
+    }
+}
