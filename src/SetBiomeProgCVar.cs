@@ -8,7 +8,12 @@ using UnityEngine;
 [HarmonyPatch]
 public static class SetBiomeProgCVar
 {
+    // Harmony merges the patch attributes of one method into one target, so each target has its
+    // own method.
     [HarmonyPatch(typeof(EntityPlayer), "Respawn")]
+    [HarmonyPostfix]
+    public static void EntityPlayer_Respawn_Postfix(EntityPlayer __instance) => EntityPlayer_SetBiomeProgCVar_Postfix(__instance);
+
     [HarmonyPatch(typeof(EntityPlayer), "onSpawnStateChanged")]
     [HarmonyPostfix]
     public static void EntityPlayer_SetBiomeProgCVar_Postfix(EntityPlayer __instance)

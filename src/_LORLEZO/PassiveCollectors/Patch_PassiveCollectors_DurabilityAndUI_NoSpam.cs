@@ -175,6 +175,16 @@ namespace _LORLEZO.PassiveCollectors
         }
 
         /// <summary>
+        /// Writes the field on a boxed copy and hands it back through the ref, so a value type is
+        /// changed too. Returns true only when the field was written.
+        /// </summary>
+        internal static bool SetFieldValueRef<T>(ref T obj, string name, object value)
+        {
+            try { object boxed = obj; var fi = GetField(boxed.GetType(), name); if (fi != null) { fi.SetValue(boxed, ConvertTo(value, fi.FieldType)); obj = (T)boxed; return true; } } catch { }
+            return false;
+        }
+
+        /// <summary>
         /// Converts with the invariant culture. If conversion fails, the original value is returned
         /// unchanged, so the caller's SetValue may still throw.
         /// </summary>
