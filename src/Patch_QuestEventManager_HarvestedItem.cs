@@ -7,8 +7,6 @@ public static class Patch_QuestEventManager_HarvestedItem
 {
     private static void Postfix(ItemValue heldItem, ItemStack newStack, BlockValue bv)
     {
-        // The names below are computed but never used, so this postfix has no effect on quest
-        // handling.
         if (newStack == null || newStack.count <= 0) return;
 
         // Get the item name from the held item
@@ -25,5 +23,7 @@ public static class Patch_QuestEventManager_HarvestedItem
         {
             blockName = bv.Block.GetBlockName();
         }
+
+        Debug.Log($"[HarvestedItem] Harvested {newStack.count} with '{itemName}' from '{blockName}'");
     }
 }

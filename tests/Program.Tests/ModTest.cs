@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // Harmony patches are process-wide, so the tests run one at a time.
@@ -27,6 +28,7 @@ public abstract class ModTest
 
     protected static ItemClass Item(int id, string name, int maxUseTimes = 0)
     {
+        ItemClass.list = ItemClass.list.Select(ic => ic?.Name == name ? null : ic).ToArray();
         ItemClass.list[id] = new ItemClass { Id = id, Name = name, MaxUseTimes = maxUseTimes };
         return ItemClass.list[id];
     }
