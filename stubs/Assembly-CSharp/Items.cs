@@ -199,7 +199,7 @@ public class Equipment
     public ItemValue GetSlotItem(int _idx) => slots[_idx];
 }
 
-public enum EnumDropEvent { Destroy, Harvest }
+public enum EnumDropEvent { Harvest }
 
 public class SItemDropProb
 {

@@ -47,7 +47,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => keyDownThisFrame == key;
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum AudioRolloffMode { Linear }
 
     public struct Vector2
     {

@@ -81,7 +81,6 @@ public class WeatherManager
     public float GetCurrentWetPercent(EntityAlive _entity) => wetPercent;
 }
 
-// Single player: there is no peer to send a package to.
 public class NetPackage
 {
 }
@@ -100,6 +99,7 @@ public class ConnectionManager
 {
     public static ConnectionManager Instance = new ConnectionManager();
 
+    // Single player: there is no peer to send a package to.
     public void SendToClientsOrServer(NetPackage _package)
     {
     }
@@ -305,7 +305,6 @@ public struct EntityActivationCommand
 
 public class Quest
 {
-    public string ID;
     public int Tier;
 }
 

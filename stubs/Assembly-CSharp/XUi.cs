@@ -40,7 +40,7 @@ public class XUiController
     public XUiView ViewComponent = new XUiView();
     public readonly List<XUiController> Children = new List<XUiController>();
     public Dictionary<string, string> Attributes { get; } = new Dictionary<string, string>();
-    public bool IsOpen, IsDirty;
+    public bool IsDirty;
 
     public event XUiEvent_OnPressEventHandler OnPress;
     public event XUiEvent_OnHoverEventHandler OnHover;
@@ -49,17 +49,9 @@ public class XUiController
 
     public virtual void Init() => Children.ForEach(c => c.Init());
 
-    public virtual void OnOpen()
-    {
-        IsOpen = true;
-        Children.ForEach(c => c.OnOpen());
-    }
+    public virtual void OnOpen() => Children.ForEach(c => c.OnOpen());
 
-    public virtual void OnClose()
-    {
-        IsOpen = false;
-        Children.ForEach(c => c.OnClose());
-    }
+    public virtual void OnClose() => Children.ForEach(c => c.OnClose());
 
     public virtual void Update(float _dt) => Children.ForEach(c => c.Update(_dt));
 
@@ -101,6 +93,7 @@ public class XUiC_ToolTip : XUiController
 
 public class XUiM_Recipes
 {
+    // The stand-in tracks no recipe.
     public void RefreshTrackedRecipe()
     {
     }

@@ -77,7 +77,7 @@ public class WorldJobTests : ModTest
     [Fact]
     public void TraderOffersNoQuestsAndItsQuestsTabDoesNothing()
     {
-        EntityTrader trader = new EntityTrader { activeQuests = { new Quest { ID = "fetch", Tier = 1 } } };
+        EntityTrader trader = new EntityTrader { activeQuests = { new Quest { Tier = 1 } } };
         XUiC_TraderWindow window = new XUiC_TraderWindow();
 
         List<Quest> quests = trader.GetQuestList(world, 1, 5);
