@@ -344,8 +344,8 @@ public static class Patch_Combine_TweakedRules
             repairTotal = Mathf.Min(b.itemValue.MaxUseTimes - (int)b.itemValue.UseTimes, (int)result.itemValue.UseTimes);
             result.itemValue.UseTimes -= repairTotal; // Decrease A's use count = increase A's health
             // XP is max / (max - repaired). With max 100 and 50 repaired this gives 2. If repaired
-            // equals max, the division by zero yields infinity.
-            f_xpLast.Invoke(__instance) += result.itemValue.MaxUseTimes / (float)(result.itemValue.MaxUseTimes - repairTotal);
+            // equals max, the divisor is held at 1, so a full repair gives max.
+            f_xpLast.Invoke(__instance) += result.itemValue.MaxUseTimes / (float)Mathf.Max(1, result.itemValue.MaxUseTimes - repairTotal);
             changed = true;
         }
 

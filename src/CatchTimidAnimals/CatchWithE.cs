@@ -161,8 +161,8 @@ namespace CatchTimidAnimals
         {
             if (gm == null || player == null) return;
 
-            string preferred = (cls == "animalChicken") ? "chickenpain"
-                            : (cls == "animalRabbit")  ? "rabbitpain"
+            string preferred = (cls == "animalWildChicken") ? "chickenpain"
+                            : (cls == "animalWildRabbit")  ? "rabbitpain"
                             : "chickenpain";
 
             // The network package always uses the first entry; the rest are only fallbacks for the

@@ -50,6 +50,11 @@ public class CombineTests : ModTest
         player.passiveEffects.Add((PassiveEffects.CraftingTier, FastTags<TagGroup.Global>.Parse("meleeToolAxe20"), 2f));
         grid.merge2.ItemStack = Axe(1, 30f);
         Assert.Equal(3, grid.result1.ItemStack.itemValue.Quality);
+
+        grid.merge1.ItemStack = Axe(2, 100f);
+        grid.merge2.ItemStack = Axe(1, 0f);
+        Assert.Equal((2, 0f), (grid.result1.ItemStack.itemValue.Quality, grid.result1.ItemStack.itemValue.UseTimes));
+        Assert.Equal(100f, grid.experienceFromLastResult);
     }
 
     [Fact]

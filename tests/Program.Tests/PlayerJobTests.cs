@@ -87,6 +87,7 @@ public class PlayerJobTests : ModTest
         Assert.DoesNotContain(rabbit, world.Entities);
         Assert.Equal(1, Held(40));
         Assert.Equal("You caught a Rabbit!", player.lastTooltip);
+        Assert.Equal("rabbitpain", GameManager.Instance.lastSound);
     }
 
     [Fact]
