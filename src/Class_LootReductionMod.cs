@@ -27,9 +27,13 @@ public static class Class_LootReductionMod
     [HarmonyPatch(typeof(ItemActionOpenLootBundle), nameof(ItemActionOpenLootBundle.ExecuteInstantAction))]
     static class Patch_LootBundle
     {
-        static void Postfix(EntityAlive ent, ItemStack stack)
+        static void Prefix(ItemStack stack, out int __state) => __state = stack?.itemValue?.type ?? 0;
+
+        static void Postfix(EntityAlive ent, ItemStack stack, int __state)
         {
             if (stack == null || stack.IsEmpty()) return;
+            // A stack still holding the bundle is the bundles left over, not loot, so it stays whole.
+            if (stack.itemValue.type == __state) return;
             // Runs after the bundle action, changing the stack object it was handed.
             stack.count = Mathf.Max(1, Mathf.FloorToInt(stack.count * LootMultiplier));
         }

@@ -384,8 +384,14 @@ public static class Patch_Combine_TweakedRules
         else
         {
             // Reached only when nothing changed, meaning a was already unworn and no quality bump
-            // was allowed.
+            // was allowed. A result left from the previous pair is cleared and locked, with the
+            // handler detached as above.
             GameManager.ShowTooltip(player, string.Format(Localization.Get("ttCombineLimitExceeded", false), qualityCap), string.Empty, "ui_denied");
+            var hStale = GetResult1HandlerDelegate(__instance);
+            if (ev_SlotChanged != null && hStale != null) ev_SlotChanged.RemoveEventHandler(result1, hStale);
+            result1.ItemStack = ItemStack.Empty.Clone();
+            result1.HiddenLock = true;
+            if (ev_SlotChanged != null && hStale != null) ev_SlotChanged.AddEventHandler(result1, hStale);
         }
 
         return false;

@@ -75,9 +75,10 @@ namespace CatchTimidAnimals
         {
             // Build a box centered along forward for broad-phase query
             Vector3 boxCenter = origin + new Vector3(fwdXZ.x, 0, fwdXZ.z) * (range * 0.5f);
-            // Box is centred half the range ahead; with range 3.2 and radius 1.2 it spans 4.8 × 6
-            // × 3.2 and only pre-filters, the capsule test below decides.
-            Bounds box = new Bounds(boxCenter, new Vector3(radius * 4f, 6f, range));
+            // Box is centred half the range ahead; with range 3.2 and radius 1.2 it spans 5.6 × 6
+            // × 5.6, so it holds the capsule in any aim direction, and only pre-filters, the
+            // capsule test below decides.
+            Bounds box = new Bounds(boxCenter, new Vector3(range + radius * 2f, 6f, range + radius * 2f));
 
             List<Entity> candidates = new List<Entity>();
             world.GetEntitiesInBounds(typeof(EntityAlive), box, candidates);

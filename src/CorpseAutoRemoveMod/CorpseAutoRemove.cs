@@ -10,7 +10,8 @@ namespace CorpseAutoRemoveMod
         public static class CloseContainerPatch
         {
             /// <summary>
-            /// Runs after every loot window close and removes any loot container, not only corpses.
+            /// Runs after every loot window close and removes any loot container but a player's own
+            /// storage.
             /// </summary>
             static void Postfix(XUiC_LootWindow __instance, bool ignoreCloseSound)
             {
@@ -21,7 +22,7 @@ namespace CorpseAutoRemoveMod
                     if (te == null)
                         return;
 
-                    if (!(te is TileEntityLootContainer))
+                    if (!(te is TileEntityLootContainer lootContainer) || lootContainer.bPlayerStorage)
                         return;
 
                     World world = GameManager.Instance.World;

@@ -283,6 +283,7 @@ public class TileEntity
 
 public class TileEntityLootContainer : TileEntity
 {
+    public bool bPlayerStorage;
 }
 
 public class LootContainer
@@ -300,12 +301,15 @@ public class ItemActionOpenLootBundle
     public string contentItem;
     public int contentCount;
 
-    // Opening turns the bundle into its contents.
+    // Opening takes one bundle: the last one turns into its contents, else they go to the bag.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ExecuteInstantAction(EntityAlive ent, ItemStack stack, bool isHeldItem, XUiC_ItemStack stackController)
     {
-        stack.itemValue = ItemClass.GetItem(contentItem, false);
-        stack.count = contentCount * stack.count;
+        ItemStack contents = new ItemStack(ItemClass.GetItem(contentItem, false), contentCount);
+        if (--stack.count > 0)
+            return ((EntityPlayerLocal)ent).bag.AddItem(contents);
+        stack.itemValue = contents.itemValue;
+        stack.count = contents.count;
         return true;
     }
 }

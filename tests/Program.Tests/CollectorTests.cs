@@ -120,6 +120,10 @@ public class CollectorTests : ModTest
         Set("UI_RequiredModsOnly", "false");
         grid.SetTileEntity(te);
         Assert.False(slots[0].RequiredItemOnly);
+
+        block.Properties.Values.Remove("UI_RequiredMods");
+        grid.SetTileEntity(te);
+        Assert.All(slots, s => Assert.Equal((null, false), (s.RequiredItemClass, s.RequiredItemOnly)));
     }
 
     [Fact]

@@ -81,5 +81,11 @@ public class CombineTests : ModTest
 
         Assert.True(grid.result1.ItemStack.IsEmpty());
         Assert.Equal("Combine limit is quality 1.", player.lastTooltip);
+
+        grid.merge1.ItemStack = Axe(1, 50f);
+        Assert.False(grid.result1.ItemStack.IsEmpty());
+        grid.merge1.ItemStack = Axe(1, 0f);
+        Assert.True(grid.result1.ItemStack.IsEmpty() && grid.result1.HiddenLock);
+        Assert.False(grid.merge1.ItemStack.IsEmpty() || grid.merge2.ItemStack.IsEmpty());
     }
 }

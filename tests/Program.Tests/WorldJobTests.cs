@@ -23,11 +23,14 @@ public class WorldJobTests : ModTest
     {
         ItemClass bundle = Item(11, "nailBundle");
         Item(10, "resourceNails");
-        ItemStack stack = Stack(bundle, 2);
+        ItemStack stack = Stack(bundle, 1), bundles = Stack(bundle, 3);
+        ItemActionOpenLootBundle open = new ItemActionOpenLootBundle { contentItem = "resourceNails", contentCount = 5 };
 
-        new ItemActionOpenLootBundle { contentItem = "resourceNails", contentCount = 5 }.ExecuteInstantAction(player, stack, true, null);
+        open.ExecuteInstantAction(player, stack, true, null);
+        open.ExecuteInstantAction(player, bundles, true, null);
 
-        Assert.Equal((10, 7), (stack.itemValue.type, stack.count));
+        Assert.Equal((10, 3), (stack.itemValue.type, stack.count));
+        Assert.Equal((11, 2), (bundles.itemValue.type, bundles.count));
     }
 
     [Fact]
@@ -35,11 +38,13 @@ public class WorldJobTests : ModTest
     {
         Vector3i pos = new Vector3i(1, 2, 3);
         world.SetBlockRPC(0, pos, new BlockValue(5));
-        world.tileEntities[pos] = new TileEntityLootContainer { worldPos = pos, blockValue = new BlockValue(5) };
+        world.tileEntities[pos] = new TileEntityLootContainer { worldPos = pos, blockValue = new BlockValue(5), bPlayerStorage = true };
 
         new XUiC_LootWindow().CloseContainer(true);
+        new XUiC_LootWindow { te = world.GetTileEntity(0, pos) }.CloseContainer(true);
         Assert.Equal(5, world.GetBlock(pos).type);
 
+        world.tileEntities[pos] = new TileEntityLootContainer { worldPos = pos, blockValue = new BlockValue(5) };
         new XUiC_LootWindow { te = world.GetTileEntity(0, pos) }.CloseContainer(true);
         Assert.True(world.GetBlock(pos).isair);
         Assert.Null(world.GetTileEntity(0, pos));

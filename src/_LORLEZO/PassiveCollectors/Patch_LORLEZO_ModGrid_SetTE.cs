@@ -27,9 +27,7 @@ namespace _LORLEZO.PassiveCollectors
 				// otherwise.
 				bool reqOnly = PC_DynProp.Bool(block_Dynamic_Properties, "UI_RequiredModsOnly", true);
 
-				if (string.IsNullOrWhiteSpace(csv))
-					return;
-
+				// A missing or blank list gives no names, so every slot is cleared below.
 				string[] names = PC_DynProp.Csv(csv);
 
 				// The controller array is private on the base grid, so it is read by reflection.

@@ -192,12 +192,12 @@ namespace _nordaLin.UI
             var pv = ResolveProgressionValue(player);
             if (pv == null) return;
 
-            // The tooltip compares against the class MaxLevel, while the buy handler checks
-            // CalculatedMaxLevel, so the two can disagree about whether the row is at max.
+            // The tooltip checks CalculatedMaxLevel like the buy handler, so both agree about
+            // whether the row is at max; the class MaxLevel only picks the price's growth rate.
             int target = pv.Level + 1;
 
             int maxLevel = pv.ProgressionClass?.MaxLevel ?? 1;
-            bool atMax = target > maxLevel;
+            bool atMax = target > pv.CalculatedMaxLevel((EntityAlive)player);
 
             // Scaled cost, using the perk's max level to pick the growth rate
             long nextCost = atMax ? 0 : ComputeResearchCostForLevel(target, maxLevel);
@@ -1055,7 +1055,7 @@ namespace _nordaLin.UI
         }
 
         /// <summary>
-        /// Try the XUiM_PlayerInventory API to remove items. If results are weird, treat rest as "consumed" so we never loop.
+        /// Try the XUiM_PlayerInventory API to remove items. Only what a method reports or the count shows is counted as removed.
         /// </summary>
         private int TryRemoveViaInventoryAPI(object xuiInv, EntityPlayerLocal player, string itemName, int amount)
         {
@@ -1128,9 +1128,8 @@ namespace _nordaLin.UI
                     int deltaSeen = before - nowCount;
 
                     int step = deltaSeen;
-                    // If no drop was seen, the requested amount is still counted as removed so the
-                    // loop ends instead of retrying every method.
-                    if (step <= 0) step = (int)args[countIndex];
+                    // If no drop was seen, nothing is counted and the next method is tried.
+                    if (step <= 0) step = 0;
 
                     removedTotal += step;
                     before = nowCount;
