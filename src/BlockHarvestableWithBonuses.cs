@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 /// <summary>
 /// Crop block harvested by hand or with a harvest tool, giving yield scaled by the Living Off The

@@ -1,4 +1,3 @@
-using Microsoft.CodeAnalysis;
 using HarmonyLib;
 
 namespace TraderAreaFreePlacement

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using _LORLEZO.PassiveCollectors;
 
 namespace _LORLEZO.PassiveCollectors
 {
