@@ -10,15 +10,14 @@ public static class Patch_EntityPlayerLocal_GetWetnessRate
     /// </summary>
     private static bool Prefix(EntityPlayerLocal __instance, ref float __result)
     {
-        float num = Mathf.Pow(__instance.inWaterPercent, 2f);
-        float value = num;
+        float wetness = Mathf.Pow(__instance.inWaterPercent, 2f);
         // Any shelter overhead ignores weather wetness entirely.
         if (__instance.shelterAbovePercent == 0f)
         {
             float currentWetPercent = WeatherManager.Instance.GetCurrentWetPercent(__instance);
-            value = Utils.FastMax(num, currentWetPercent);
+            wetness = Utils.FastMax(wetness, currentWetPercent);
         }
-        __result = value;
+        __result = wetness;
         return false;
     }
 }

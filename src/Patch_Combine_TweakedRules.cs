@@ -364,7 +364,7 @@ public static class Patch_Combine_TweakedRules
             // Clipping to the skill cap keeps the addon non-negative, because a's quality was
             // already below the cap.
             if (result.itemValue.Quality + addon > qualityCap) addon = qualityCap - result.itemValue.Quality;
-            if (result.itemValue.Quality + addon > ABS_MAX_COMBINE_QUALITY) result.itemValue.Quality = (ushort)ABS_MAX_COMBINE_QUALITY;
+            if (result.itemValue.Quality + addon > ABS_MAX_COMBINE_QUALITY) result.itemValue.Quality = ABS_MAX_COMBINE_QUALITY;
             else result.itemValue.Quality += (ushort)addon;
 
             // The value is rebuilt at the new quality, which resets use wear and drops any other

@@ -35,7 +35,7 @@ namespace _LORLEZO.PassiveCollectors
 
 				string localizedBlockName = _blockValue.Block.GetLocalizedBlockName();
 
-				PlayerActionsLocal playerInput = ((EntityPlayerLocal)(object)_entityFocusing).playerInput;
+				PlayerActionsLocal playerInput = ((EntityPlayerLocal)_entityFocusing).playerInput;
 				// Both activate bindings are joined; an unbound one adds an empty string.
 				string input = XUiUtils.GetBindingXuiMarkupString(playerInput.Activate, XUiUtils.EmptyBindingStyle.EmptyString, XUiUtils.DisplayStyle.Plain) + XUiUtils.GetBindingXuiMarkupString(playerInput.PermanentActions.Activate, XUiUtils.EmptyBindingStyle.EmptyString, XUiUtils.DisplayStyle.Plain);
 

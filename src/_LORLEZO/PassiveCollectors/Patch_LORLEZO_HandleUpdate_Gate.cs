@@ -56,9 +56,9 @@ namespace _LORLEZO.PassiveCollectors
 
 				bool pass = true;
 				if (!string.IsNullOrWhiteSpace(reqAllCsv))
-					pass &= PassesAll(reqAllCsv, ref __instance);
+					pass &= PassesAll(reqAllCsv, __instance);
 				if ((string.IsNullOrWhiteSpace(reqAnyCsv) == false))
-					pass &= PassesAny(reqAnyCsv, ref __instance);
+					pass &= PassesAny(reqAnyCsv, __instance);
 
 				if ((string.IsNullOrWhiteSpace(reqAllCsv) && string.IsNullOrWhiteSpace(reqAnyCsv)) & legacyRequireAny)
 					pass &= hadModded;
@@ -88,7 +88,7 @@ namespace _LORLEZO.PassiveCollectors
 		/// True when any listed item sits in a slot and is still usable; unknown names are skipped,
 		/// so a list of only unknown names fails.
 		/// </summary>
-		private static bool PassesAny(string csv, ref TileEntityDewCollector  __instance)
+		private static bool PassesAny(string csv, TileEntityDewCollector te)
 		{
 			string[] arr = PC_DynProp.Csv(csv);
 			if (arr.Length == 0)
@@ -101,9 +101,9 @@ namespace _LORLEZO.PassiveCollectors
 				if (ic == null)
 					continue;
 
-				for (int i = 0; i < __instance.modSlots.Length; i++)
+				for (int i = 0; i < te.modSlots.Length; i++)
 				{
-					ItemStack ms = __instance.modSlots[i];
+					ItemStack ms = te.modSlots[i];
 
 					if ((ms.IsEmpty() == false) && (ms.itemValue.ItemClass == ic) && PC_DurabilityHelpers.IsUsableDriver(ms))
 						return true;
@@ -116,7 +116,7 @@ namespace _LORLEZO.PassiveCollectors
 		/// <summary>
 		/// Every listed item must be present and usable; one unknown name fails the whole check.
 		/// </summary>
-		private static bool PassesAll(string csv, ref TileEntityDewCollector  __instance)
+		private static bool PassesAll(string csv, TileEntityDewCollector te)
 		{
 			string[] arr = PC_DynProp.Csv(csv);
 			if (arr.Length == 0)
@@ -131,9 +131,9 @@ namespace _LORLEZO.PassiveCollectors
 
 				bool found = false;
 
-				for (int i = 0; i < __instance.modSlots.Length; i++)
+				for (int i = 0; i < te.modSlots.Length; i++)
 				{
-					ItemStack ms = __instance.modSlots[i];
+					ItemStack ms = te.modSlots[i];
 
 					if ((ms.IsEmpty() == false) && ms.itemValue.ItemClass == ic && PC_DurabilityHelpers.IsUsableDriver(ms))
 					{

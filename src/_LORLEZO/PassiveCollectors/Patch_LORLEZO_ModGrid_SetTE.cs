@@ -32,8 +32,7 @@ namespace _LORLEZO.PassiveCollectors
 
 				// The controller array is private on the base grid, so it is read by reflection.
 				var fieldInfo = AccessTools.Field(typeof(XUiC_ItemStackGrid), "itemControllers");
-				object boxed = fieldInfo?.GetValue(__instance);
-				XUiC_ItemStack[] grid = boxed as XUiC_ItemStack[];
+				XUiC_ItemStack[] grid = fieldInfo?.GetValue(__instance) as XUiC_ItemStack[];
 
 				if (grid == null)
 					return;

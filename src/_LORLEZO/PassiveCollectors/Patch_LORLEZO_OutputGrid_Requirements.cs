@@ -37,8 +37,7 @@ namespace _LORLEZO.PassiveCollectors
 					return;
 
 				var fieldInfo = AccessTools.Field(typeof(XUiC_ItemStackGrid), "itemControllers");
-				object boxed = fieldInfo?.GetValue(__instance);
-				XUiC_ItemStack[] grid = boxed as XUiC_ItemStack[];
+				XUiC_ItemStack[] grid = fieldInfo?.GetValue(__instance) as XUiC_ItemStack[];
 
 				if (grid == null)
 					return;
@@ -84,8 +83,7 @@ namespace _LORLEZO.PassiveCollectors
 					return;
 
 				var fieldInfo = AccessTools.Field(typeof(XUiC_ItemStackGrid), "itemControllers");
-				object boxed = fieldInfo?.GetValue(__instance);
-				XUiC_ItemStack[] grid = boxed as XUiC_ItemStack[];
+				XUiC_ItemStack[] grid = fieldInfo?.GetValue(__instance) as XUiC_ItemStack[];
 
 				// Guards against an out-of-range index before the controller array is indexed.
 				if (grid == null || i < 0 || i >= grid.Length)

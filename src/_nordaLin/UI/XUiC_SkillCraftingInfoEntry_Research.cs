@@ -114,7 +114,7 @@ namespace _nordaLin.UI
 
             // CalculatedMaxLevel can exceed the class MaxLevel, so this gate lets a purchase go
             // past the base cap; pricing below still uses the base MaxLevel, not this value.
-            int calcMax = pv.CalculatedMaxLevel((EntityAlive)player);
+            int calcMax = pv.CalculatedMaxLevel(player);
             if (calcMax < targetLevel)
             {
                 UnityEngine.Debug.Log($"[ResearchEntry] {progName} already at/over max");
@@ -122,7 +122,7 @@ namespace _nordaLin.UI
             }
 
             // Use vanilla gate (skill points / prereqs)
-            if (!pv.CanPurchase((EntityAlive)player, targetLevel))
+            if (!pv.CanPurchase(player, targetLevel))
             {
                 UnityEngine.Debug.Log($"[ResearchEntry] CanPurchase=false for {progName} @ {targetLevel}");
                 return;
@@ -157,12 +157,12 @@ namespace _nordaLin.UI
             // see this progression value.
             if (pv.ProgressionClass.IsPerk)
             {
-                ((EntityAlive)player).MinEventContext.ProgressionValue = pv;
-                ((EntityAlive)player).FireEvent(MinEventTypes.onSelfSkillChanged, true);
+                player.MinEventContext.ProgressionValue = pv;
+                player.FireEvent(MinEventTypes.onSelfSkillChanged, true);
             }
             xui?.Recipes?.RefreshTrackedRecipe();
             WindowGroup?.Controller?.RefreshBindingsSelfAndChildren();
-            ((EntityAlive)player).bPlayerStatsChanged = true;
+            player.bPlayerStatsChanged = true;
 
             // Re-mirror for bindings
             MirrorCvarToItemCount();
@@ -197,7 +197,7 @@ namespace _nordaLin.UI
             int target = pv.Level + 1;
 
             int maxLevel = pv.ProgressionClass?.MaxLevel ?? 1;
-            bool atMax = target > pv.CalculatedMaxLevel((EntityAlive)player);
+            bool atMax = target > pv.CalculatedMaxLevel(player);
 
             // Scaled cost, using the perk's max level to pick the growth rate
             long nextCost = atMax ? 0 : ComputeResearchCostForLevel(target, maxLevel);
@@ -208,7 +208,7 @@ namespace _nordaLin.UI
             long have = CountResearchItems(player);
             // canPay only reflects CanPurchase; whether there is enough paper is shown separately
             // through the colour of the last line.
-            bool canPay = !atMax && pv.CanPurchase((EntityAlive)player, target);
+            bool canPay = !atMax && pv.CanPurchase(player, target);
             bool enough = have >= showCost;
             // Clamped at zero so a short stack shows 0 left in red rather than a negative number.
             long left = Math.Max(0, have - showCost);
@@ -506,7 +506,7 @@ namespace _nordaLin.UI
             }
         }
 
-        private System.Collections.Generic.IEnumerable<StackAccess> EnumerateAllStacks(EntityPlayerLocal player)
+        private IEnumerable<StackAccess> EnumerateAllStacks(EntityPlayerLocal player)
         {
             var stackType = typeof(ItemStack);
             var fiItemValue = stackType.GetField("itemValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -794,7 +794,7 @@ namespace _nordaLin.UI
                 if (countIndex < 0) continue;
 
                 object[] args = new object[ps.Length];
-                args[0] = (ps[0].ParameterType == typeof(string)) ? (object)itemName : (object)itemValueOrNameArg;
+                args[0] = (ps[0].ParameterType == typeof(string)) ? (object)itemName : itemValueOrNameArg;
 
                 for (int ai = 1; ai < ps.Length; ai++)
                 {
@@ -816,7 +816,7 @@ namespace _nordaLin.UI
 
                     // An int return is read as the number removed; a true bool is read as the full
                     // requested amount; any other return adds nothing.
-                    if (result is int) { var ret = (int)result; if (ret > 0) removed += ret; continue; }
+                    if (result is int ret) { if (ret > 0) removed += ret; continue; }
                     if (result is bool okRet) { if (okRet) removed += (int)args[countIndex]; continue; }
                 }
                 catch { }
@@ -941,14 +941,13 @@ namespace _nordaLin.UI
             // Tell the player stats object something changed (some UI reads from here)
             try
             {
-                var playerObj = (player as object);
-                var invField = playerObj?.GetType().GetField("inventory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var invField = player?.GetType().GetField("inventory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 object invObj = null;
-                if (invField != null) invObj = invField.GetValue(playerObj);
+                if (invField != null) invObj = invField.GetValue(player);
                 if (invObj == null)
                 {
-                    var invProp = playerObj?.GetType().GetProperty("inventory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (invProp != null) invObj = invProp.GetValue(playerObj, null);
+                    var invProp = player?.GetType().GetProperty("inventory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (invProp != null) invObj = invProp.GetValue(player, null);
                 }
                 var invObjType = invObj?.GetType();
                 var miMarkPlayer = invObjType?.GetMethod("MarkDirty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
