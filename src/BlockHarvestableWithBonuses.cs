@@ -65,7 +65,7 @@ public class BlockHarvestableWithBonuses : Block
         var blockName = blockValue.Block.GetBlockName();
         bool isPlayerCrop = blockName.EndsWith("Player", StringComparison.OrdinalIgnoreCase);
 
-        int legacyLevel = GetLotLLevel(player);
+        int lotlLevel = GetLotLLevel(player);
         int outfitQuality = GetGearQuality(player, "armorFarmerOutfit");
         int bootsQuality = GetGearQuality(player, "armorFarmerBoots");
 
@@ -86,13 +86,13 @@ public class BlockHarvestableWithBonuses : Block
                 int harvestCount = baseAmount;
 
                 // Apply LOTL bonuses
-                if (legacyLevel == 1) harvestCount = baseAmount * 2;
-                else if (legacyLevel == 2)
+                if (lotlLevel == 1) harvestCount = baseAmount * 2;
+                else if (lotlLevel == 2)
                 {
                     harvestCount = baseAmount * 2;
                     if (UnityEngine.Random.value < 0.5f) harvestCount++;
                 }
-                else if (legacyLevel >= 3)
+                else if (lotlLevel >= 3)
                 {
                     harvestCount = baseAmount * 3;
                     if (UnityEngine.Random.value < 0.5f) harvestCount++;

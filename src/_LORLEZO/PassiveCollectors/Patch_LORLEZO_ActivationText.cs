@@ -21,14 +21,14 @@ namespace _LORLEZO.PassiveCollectors
 				if (te == null)
 					return true;
 
-				DynamicProperties block_Dynamic_Properties = (_blockValue.Block != null) ? _blockValue.Block.Properties : null;
+				DynamicProperties props = (_blockValue.Block != null) ? _blockValue.Block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return true;
 
-				string kEmpty = PC_DynProp.Str(block_Dynamic_Properties, "UI_ActivationEmptyKey");
-				string kHasClean = PC_DynProp.Str(block_Dynamic_Properties, "UI_ActivationHasKey");
-				string kHasDirty = PC_DynProp.Str(block_Dynamic_Properties, "UI_ActivationHasDirtyKey");
+				string kEmpty = PC_DynProp.Str(props, "UI_ActivationEmptyKey");
+				string kHasClean = PC_DynProp.Str(props, "UI_ActivationHasKey");
+				string kHasDirty = PC_DynProp.Str(props, "UI_ActivationHasDirtyKey");
 
 				if (((kEmpty == null) && (kHasClean == null)) && (kHasDirty == null))
 					return true;

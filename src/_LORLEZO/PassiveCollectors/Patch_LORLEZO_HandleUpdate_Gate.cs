@@ -15,9 +15,9 @@ namespace _LORLEZO.PassiveCollectors
 			try
 			{
 				BlockDewCollector block = __instance.blockValue.Block as BlockDewCollector;
-				DynamicProperties block_Dynamic_Properties = (block != null) ? block.Properties : null;
+				DynamicProperties props = (block != null) ? block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return true;
 
 				// Output items are resolved lazily from the block's names once; an empty name
@@ -37,15 +37,15 @@ namespace _LORLEZO.PassiveCollectors
 				// current attachments.
 				__instance.HandleModChanged();
 
-				string reqAnyCsv = PC_DynProp.Str(block_Dynamic_Properties, "PR_RequireAnyOfMods");
-				string reqAllCsv = PC_DynProp.Str(block_Dynamic_Properties, "PR_RequireAllMods");
-				bool legacyRequireAny = PC_DynProp.Bool(block_Dynamic_Properties, "PR_RequireAny", false);
+				string reqAnyCsv = PC_DynProp.Str(props, "PR_RequireAnyOfMods");
+				string reqAllCsv = PC_DynProp.Str(props, "PR_RequireAllMods");
+				bool legacyRequireAny = PC_DynProp.Bool(props, "PR_RequireAny", false);
 
 				// Legacy mode: with no explicit any-of list, the UI required-mods list doubles as
 				// the any-of list.
 				if ((string.IsNullOrWhiteSpace(reqAnyCsv)) & legacyRequireAny)
 				{
-					string uiReq = PC_DynProp.Str(block_Dynamic_Properties, "UI_RequiredMods");
+					string uiReq = PC_DynProp.Str(props, "UI_RequiredMods");
 					if (!string.IsNullOrWhiteSpace(uiReq))
 						reqAnyCsv = uiReq;
 				}

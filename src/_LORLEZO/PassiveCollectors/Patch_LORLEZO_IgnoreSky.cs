@@ -13,12 +13,12 @@ namespace _LORLEZO.PassiveCollectors
 			try
 			{
 				BlockDewCollector block = __instance.blockValue.Block as BlockDewCollector;
-				DynamicProperties block_Dynamic_Properties = (block != null) ? block.Properties : null;
+				DynamicProperties props = (block != null) ? block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return true;
 
-				if (PC_DynProp.Bool(block_Dynamic_Properties, "PR_IgnoreSky", false))
+				if (PC_DynProp.Bool(props, "PR_IgnoreSky", false))
 				{
 					__result = false;
 					return false;

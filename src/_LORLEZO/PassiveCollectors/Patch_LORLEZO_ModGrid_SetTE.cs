@@ -17,15 +17,15 @@ namespace _LORLEZO.PassiveCollectors
 					return;
 
 				BlockDewCollector block = te.blockValue.Block as BlockDewCollector;
-				DynamicProperties block_Dynamic_Properties = (block != null) ? block.Properties : null;
+				DynamicProperties props = (block != null) ? block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return;
 
-				string csv = PC_DynProp.Str(block_Dynamic_Properties, "UI_RequiredMods");
+				string csv = PC_DynProp.Str(props, "UI_RequiredMods");
 				// Defaults to true, so slots accept only their named item unless the property says
 				// otherwise.
-				bool reqOnly = PC_DynProp.Bool(block_Dynamic_Properties, "UI_RequiredModsOnly", true);
+				bool reqOnly = PC_DynProp.Bool(props, "UI_RequiredModsOnly", true);
 
 				// A missing or blank list gives no names, so every slot is cleared below.
 				string[] names = PC_DynProp.Csv(csv);

@@ -21,12 +21,12 @@ namespace _LORLEZO.PassiveCollectors
 					return;
 
 				BlockDewCollector block = lootContainer.blockValue.Block as BlockDewCollector;
-				DynamicProperties block_Dynamic_Properties = (block != null) ? block.Properties : null;
+				DynamicProperties props = (block != null) ? block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return;
 
-				string uiReq = PC_DynProp.Str(block_Dynamic_Properties, "UI_RequiredItem");
+				string uiReq = PC_DynProp.Str(props, "UI_RequiredItem");
 
 				if (string.IsNullOrEmpty(uiReq))
 					return;
@@ -77,9 +77,9 @@ namespace _LORLEZO.PassiveCollectors
 					return;
 
 				BlockDewCollector block = te.blockValue.Block as BlockDewCollector;
-				DynamicProperties block_Dynamic_Properties = (block != null) ? block.Properties : null;
+				DynamicProperties props = (block != null) ? block.Properties : null;
 
-				if (block_Dynamic_Properties == null)
+				if (props == null)
 					return;
 
 				var fieldInfo = AccessTools.Field(typeof(XUiC_ItemStackGrid), "itemControllers");
@@ -96,15 +96,15 @@ namespace _LORLEZO.PassiveCollectors
 
 				FieldInfo fFill = AccessTools.Field(typeof(XUiC_DewCollectorStack), "fillIcon");
 				object fill = (fFill != null) ? fFill.GetValue(dew) : null;
-				string fillSprite = PC_DynProp.Str(block_Dynamic_Properties, "UI_FillSprite");
+				string fillSprite = PC_DynProp.Str(props, "UI_FillSprite");
 
 				if (!string.IsNullOrEmpty(fillSprite))
 					PC_UI.TrySetSprite(fill, fillSprite);
 
-				Color? std = PC_DynProp.ColorProp(block_Dynamic_Properties, "UI_StandardFillColor");
-				Color? mod = PC_DynProp.ColorProp(block_Dynamic_Properties, "UI_ModdedFillColor");
-				Color? dis = PC_DynProp.ColorProp(block_Dynamic_Properties, "UI_DisabledColor");
-				Color? blk = PC_DynProp.ColorProp(block_Dynamic_Properties, "UI_BlockedColor");
+				Color? std = PC_DynProp.ColorProp(props, "UI_StandardFillColor");
+				Color? mod = PC_DynProp.ColorProp(props, "UI_ModdedFillColor");
+				Color? dis = PC_DynProp.ColorProp(props, "UI_DisabledColor");
+				Color? blk = PC_DynProp.ColorProp(props, "UI_BlockedColor");
 
 				if (std.HasValue)
 					AccessTools.Field(typeof(XUiC_DewCollectorStack), "standardFillColor")?.SetValue(dew, std.Value);

@@ -55,15 +55,15 @@ namespace _LORLEZO.PassiveCollectors
 
 				// The label's property names are looked up in both spellings, and each write is
 				// tried on its own so that a failing step does not stop the rest.
-				PropertyInfo pThat = t.GetProperty("TextKey", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? t.GetProperty("text_key", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				PropertyInfo pTextKey = t.GetProperty("TextKey", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? t.GetProperty("text_key", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 				PropertyInfo pText = t.GetProperty("Text", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? t.GetProperty("text", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
 				try
 				{
 					// The key is cleared first so the literal title is not overwritten by a
 					// localization lookup.
-					if (pThat != null && pThat.CanWrite)
-						pThat.SetValue(view, null, null);
+					if (pTextKey != null && pTextKey.CanWrite)
+						pTextKey.SetValue(view, null, null);
 				}
 				catch
 				{

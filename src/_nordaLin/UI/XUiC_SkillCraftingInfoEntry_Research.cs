@@ -515,7 +515,7 @@ namespace _nordaLin.UI
             if (fiItemValue == null || fiCount == null) yield break;
 
             Array toolbeltArr = null, backpackArr = null;
-            bool toolbeltUsedAPI = false;
+            bool inventoryAPIUsed = false;
 
             var xuiInv = xui?.PlayerInventory;
             if (xuiInv != null)
@@ -535,7 +535,7 @@ namespace _nordaLin.UI
                         }
                         // IMPORTANT: do NOT write increments via GetToolbeltItemStacks.
                         // Even raw arrays can be mirrors; always prefer explicit container paths.
-                        toolbeltUsedAPI = true;
+                        inventoryAPIUsed = true;
                     }
                     if (miBP != null)
                     {
@@ -545,7 +545,7 @@ namespace _nordaLin.UI
                             backpackArr = arr;
                         }
                         // IMPORTANT: same as toolbelt. Never rely on raw enumerators for writes.
-                        toolbeltUsedAPI = true;
+                        inventoryAPIUsed = true;
                     }
                 }
                 catch { }
@@ -568,7 +568,7 @@ namespace _nordaLin.UI
             }
 
             // Generic fallback, also tracking known containers when we didn't use an API above
-            if (!toolbeltUsedAPI && !arraysFound)
+            if (!inventoryAPIUsed && !arraysFound)
             {
                 object inv = SafeGet(player, "inventory") ?? SafeGet(player, "Inventory");
                 var containers = new List<object> { player, inv,
@@ -1180,19 +1180,19 @@ namespace _nordaLin.UI
         // ----------------- Tiny reflection utils -----------------
         private string GetItemNameFromItemValue(object itemValue)
         {
-            var pital = itemValue.GetType().GetProperty("ItemClass", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var ital = pital?.GetValue(itemValue, null);
-            if (ital != null)
+            var pItemClass = itemValue.GetType().GetProperty("ItemClass", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            var itemClass = pItemClass?.GetValue(itemValue, null);
+            if (itemClass != null)
             {
-                var miGetName = ital.GetType().GetMethod("GetItemName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                var miGetName = itemClass.GetType().GetMethod("GetItemName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (miGetName != null)
                 {
-                    var res = miGetName.Invoke(ital, null);
+                    var res = miGetName.Invoke(itemClass, null);
                     if (res is string s) return s;
                 }
 
-                var fiName = ital.GetType().GetField("Name", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (fiName != null && fiName.GetValue(ital) is string sr) return sr;
+                var fiName = itemClass.GetType().GetField("Name", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (fiName != null && fiName.GetValue(itemClass) is string sr) return sr;
             }
 
             // Falls back to ToString, which is unlikely to equal an item name, so such stacks are
