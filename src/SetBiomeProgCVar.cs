@@ -21,12 +21,8 @@ public static class SetBiomeProgCVar
         if (__instance == null) return;
         if (!__instance.IsSpawned()) return;
 
-        // Both branches read the same game preference, so the host and remote clients see the same
-        // value.
-        bool progressionEnabled =
-            (__instance.world != null && !__instance.world.IsRemote())
-                ? GamePrefs.GetBool(EnumGamePrefs.BiomeReputationProgression)
-                : GamePrefs.GetBool(EnumGamePrefs.BiomeReputationProgression);
+        // The host and remote clients read the same game preference, so both see the same value.
+        bool progressionEnabled = GamePrefs.GetBool(EnumGamePrefs.BiomeReputationProgression);
 
         // Buff XML reads 1 for enabled and 0 for disabled.
         __instance.SetCVar("_biomeprog", progressionEnabled ? 1f : 0f);

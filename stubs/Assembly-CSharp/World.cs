@@ -144,12 +144,9 @@ public class WorldBase
 public class World : WorldBase
 {
     public ulong worldTime;
-    public bool isRemote;
     public WorldBiomes Biomes = new WorldBiomes();
     public readonly List<TraderArea> TraderAreas = new List<TraderArea>();
     private int nextEntityId = 1;
-
-    public bool IsRemote() => isRemote;
 
     public void SpawnEntityInWorld(Entity _entity)
     {
