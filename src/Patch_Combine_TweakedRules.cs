@@ -267,7 +267,7 @@ public static class Patch_Combine_TweakedRules
         var result1 = f_result1.Invoke(__instance);
 
         // --- hard block if either input has mods ---
-        if (!(merge1.ItemStack.IsEmpty() || !HasAnyModsOn(merge1.ItemStack.itemValue)) ||
+        if ((!merge1.ItemStack.IsEmpty() && HasAnyModsOn(merge1.ItemStack.itemValue)) ||
             (!merge2.ItemStack.IsEmpty() && HasAnyModsOn(merge2.ItemStack.itemValue)))
         {
             GameManager.ShowTooltip(__instance.xui.playerUI.entityPlayer,

@@ -13,7 +13,7 @@ namespace _LORLEZO.PassiveCollectors
 		{
 			try
 			{
-				if (((_entityFocusing is EntityPlayerLocal) == false))
+				if (!(_entityFocusing is EntityPlayerLocal))
 					return true;
 
 				TileEntityDewCollector te = _world.GetTileEntity(_clrIdx, _blockPos) as TileEntityDewCollector;
@@ -30,7 +30,7 @@ namespace _LORLEZO.PassiveCollectors
 				string kHasClean = PC_DynProp.Str(props, "UI_ActivationHasKey");
 				string kHasDirty = PC_DynProp.Str(props, "UI_ActivationHasDirtyKey");
 
-				if (((kEmpty == null) && (kHasClean == null)) && (kHasDirty == null))
+				if (kEmpty == null && kHasClean == null && kHasDirty == null)
 					return true;
 
 				string localizedBlockName = _blockValue.Block.GetLocalizedBlockName();
@@ -44,7 +44,7 @@ namespace _LORLEZO.PassiveCollectors
 				// Modded output counts as clean water and the rest as dirty, each falling back to
 				// the game's key.
 				if (te.IsWaterEmpty())
-					key = (kEmpty ?? "dewCollectorEmpty");
+					key = kEmpty ?? "dewCollectorEmpty";
 				else if (te.IsModdedConvertItem)
 					key = kHasClean ?? "dewCollectorHasWater";
 				else

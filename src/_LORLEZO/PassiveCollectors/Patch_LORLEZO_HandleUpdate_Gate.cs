@@ -24,8 +24,8 @@ namespace _LORLEZO.PassiveCollectors
 				// stays null, which later counts as no output.
 				if (__instance.ConvertToItem == null)
 				{
-					string convertName = ((block != null) ? block.ConvertToItem : null);
-					string modConvertName = ((block != null) ? block.ModdedConvertToItem : null);
+					string convertName = (block != null) ? block.ConvertToItem : null;
+					string modConvertName = (block != null) ? block.ModdedConvertToItem : null;
 
 					__instance.ConvertToItem = string.IsNullOrEmpty(convertName) ? null : ItemClass.GetItemClass(convertName, false);
 					__instance.ModdedConvertToItem = string.IsNullOrEmpty(modConvertName) ? null : ItemClass.GetItemClass(modConvertName, false);
@@ -43,7 +43,7 @@ namespace _LORLEZO.PassiveCollectors
 
 				// Legacy mode: with no explicit any-of list, the UI required-mods list doubles as
 				// the any-of list.
-				if ((string.IsNullOrWhiteSpace(reqAnyCsv)) & legacyRequireAny)
+				if (string.IsNullOrWhiteSpace(reqAnyCsv) && legacyRequireAny)
 				{
 					string uiReq = PC_DynProp.Str(props, "UI_RequiredMods");
 					if (!string.IsNullOrWhiteSpace(uiReq))
@@ -57,15 +57,15 @@ namespace _LORLEZO.PassiveCollectors
 				bool pass = true;
 				if (!string.IsNullOrWhiteSpace(reqAllCsv))
 					pass &= PassesAll(reqAllCsv, __instance);
-				if ((string.IsNullOrWhiteSpace(reqAnyCsv) == false))
+				if (!string.IsNullOrWhiteSpace(reqAnyCsv))
 					pass &= PassesAny(reqAnyCsv, __instance);
 
-				if ((string.IsNullOrWhiteSpace(reqAllCsv) && string.IsNullOrWhiteSpace(reqAnyCsv)) & legacyRequireAny)
+				if (string.IsNullOrWhiteSpace(reqAllCsv) && string.IsNullOrWhiteSpace(reqAnyCsv) && legacyRequireAny)
 					pass &= hadModded;
 
 				// The output for the current mode must exist, e.g. modded mode needs
 				// ModdedConvertToItem.
-				bool hasConvert = __instance.IsModdedConvertItem && ((__instance.ModdedConvertToItem != null)) || (!__instance.IsModdedConvertItem && ((__instance.ConvertToItem != null)));
+				bool hasConvert = (__instance.IsModdedConvertItem && __instance.ModdedConvertToItem != null) || (!__instance.IsModdedConvertItem && __instance.ConvertToItem != null);
 				// Touching both world times while blocked keeps elapsed time from piling up and
 				// being produced in one burst once unblocked.
 				if (!pass || !hasConvert)
@@ -105,7 +105,7 @@ namespace _LORLEZO.PassiveCollectors
 				{
 					ItemStack ms = te.modSlots[i];
 
-					if ((ms.IsEmpty() == false) && (ms.itemValue.ItemClass == ic) && PC_DurabilityHelpers.IsUsableDriver(ms))
+					if (!ms.IsEmpty() && ms.itemValue.ItemClass == ic && PC_DurabilityHelpers.IsUsableDriver(ms))
 						return true;
 				}
 			}
@@ -135,7 +135,7 @@ namespace _LORLEZO.PassiveCollectors
 				{
 					ItemStack ms = te.modSlots[i];
 
-					if ((ms.IsEmpty() == false) && ms.itemValue.ItemClass == ic && PC_DurabilityHelpers.IsUsableDriver(ms))
+					if (!ms.IsEmpty() && ms.itemValue.ItemClass == ic && PC_DurabilityHelpers.IsUsableDriver(ms))
 					{
 						found = true;
 						break;

@@ -15,10 +15,10 @@ namespace _LORLEZO.PassiveCollectors
 		{
 			try
 			{
-				if (((__instance?.xui == null) || (__instance.xui.currentDewCollectorModGrid == null)) || ((__instance is XUiC_RequiredItemStack) == false))
+				if (__instance?.xui == null || __instance.xui.currentDewCollectorModGrid == null || !(__instance is XUiC_RequiredItemStack))
 					return true;
 
-				if ((((_bindingName != "hasdurability")) && (_bindingName != "durabilityfill")))
+				if (_bindingName != "hasdurability" && _bindingName != "durabilityfill")
 					return true;
 
 				var prop = AccessTools.Property(typeof(XUiC_ItemStack), "ItemStack");
@@ -26,7 +26,7 @@ namespace _LORLEZO.PassiveCollectors
 				bool have = false;
 				float fill01 = 0f;
 
-				if (s.IsEmpty() == false)
+				if (!s.IsEmpty())
 				{
 					ItemValue iv = s.itemValue;
 					ItemClass ic = iv.ItemClass;
@@ -55,7 +55,7 @@ namespace _LORLEZO.PassiveCollectors
 					}
 				}
 
-				if ((_bindingName == "hasdurability"))
+				if (_bindingName == "hasdurability")
 				{
 					_value = have.ToString();
 					__result = true;

@@ -122,7 +122,7 @@ namespace _LORLEZO.PassiveCollectors
 				// In a modded slot the modded colour is used, falling back to the standard one if
 				// it is unset; other slots use the standard colour. Nothing is written when
 				// neither is set.
-				Color? pickByModded = ((fIsMod != null) && ((bool)fIsMod.GetValue(dew) == true)) ? (mod.HasValue ? mod : std) : std;
+				Color? pickByModded = (fIsMod != null && (bool)fIsMod.GetValue(dew)) ? (mod.HasValue ? mod : std) : std;
 
 				if (pickByModded.HasValue)
 					AccessTools.Field(typeof(XUiC_DewCollectorStack), "currentFillColor")?.SetValue(dew, pickByModded.Value);
