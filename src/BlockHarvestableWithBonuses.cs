@@ -58,7 +58,7 @@ public class BlockHarvestableWithBonuses : Block
     /// </summary>
     private bool TryHarvest(Vector3i blockPos, BlockValue blockValue, EntityPlayerLocal player)
     {
-        if (!blockValue.Block.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out List<SItemDropProb> itemsharvest)) return false;
+        if (!blockValue.Block.itemsToDrop.TryGetValue(EnumDropEvent.Harvest, out List<SItemDropProb> harvestDrops)) return false;
 
         bool anyGiven = false;
 
@@ -77,7 +77,7 @@ public class BlockHarvestableWithBonuses : Block
 
         // Each drop entry rolls separately, so the perk and outfit rolls repeat for every tagged
         // crop entry.
-        foreach (SItemDropProb dropProb in itemsharvest)
+        foreach (SItemDropProb dropProb in harvestDrops)
         {
             if (dropProb.tag == "wildCropsHarvest" || dropProb.tag == "cropHarvest")
             {

@@ -140,7 +140,7 @@ namespace _nordaLin.UI
             // could show enough paper while the purchase refuses.
             if (haveShown < cost)
             {
-                UnityEngine.Debug.Log($"[ResearchEntry] Not enough {researchItemName} (need {cost}, have {haveShown })");
+                UnityEngine.Debug.Log($"[ResearchEntry] Not enough {researchItemName} (need {cost}, have {haveShown})");
                 return;
             }
 
