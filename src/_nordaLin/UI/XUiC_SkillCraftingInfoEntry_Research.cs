@@ -1124,13 +1124,8 @@ namespace _nordaLin.UI
                     if (ret is bool ok && ok) { removedTotal += (int)args[countIndex]; continue; }
 
                     int nowCount = (int)Math.Min(int.MaxValue, CountResearchItems(player));
-                    int deltaSeen = before - nowCount;
-
-                    int step = deltaSeen;
                     // If no drop was seen, nothing is counted and the next method is tried.
-                    if (step <= 0) step = 0;
-
-                    removedTotal += step;
+                    removedTotal += Math.Max(0, before - nowCount);
                     before = nowCount;
                 }
                 catch { }
